@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -46,5 +48,25 @@ public class StudioTests
         string expected = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App", "QuickQuestionsStudio.ps1");
         List<string> shown = MessageBoxes(delegate { Studio("Program", "Main").Invoke(null, new object[] { new string[0] }); });
         Assert.Equal(new[] { "Quick Questions Studio could not find its protected application files.\r\n\r\n" + expected }, shown);
+    }
+
+    [Fact]
+    public void StartHandsTheEngineTheBootstrapThenTheAppScriptAndShowsNoDialog()
+    {
+        string appDir = Path.Combine(BuildFolder, "App");
+        ProcessStartInfo start = new ProcessStartInfo(Path.Combine(BuildFolder, "Quick Questions Studio.exe"));
+        start.UseShellExecute = false;
+        start.RedirectStandardError = true;
+        using (Process studio = Process.Start(start))
+        {
+            Task<string> errors = studio.StandardError.ReadToEndAsync();
+            bool exited = studio.WaitForExit(30000);
+            if (!exited) studio.Kill();
+            Assert.True(exited, "The studio showed a dialog.");
+            Assert.Equal(new[] {
+                "PowerShell stand-in, not run: function global:Start-Process { …",
+                "PowerShell stand-in, not run: Set-Location -LiteralPath '" + appDir + "'; . '" + Path.Combine(appDir, "QuickQuestionsStudio.ps1") + "'"
+            }, errors.Result.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+        }
     }
 }
