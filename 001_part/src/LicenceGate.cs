@@ -18,7 +18,8 @@ internal static class LicenceGate
     private const string MonthlyPrice = "£3.99 per month";
     private const string LifetimePrice = "£49.99";
     private const string PurchaseUrl = "https://elvinix.co.uk/#quick-questions-studio";
-    private const string ActivationUrl = "https://elvinix.co.uk/qqs-activate.php";
+    // QQS_ACTIVATION_URL points activation at another service, such as the stand-in on this machine.
+    private static string ActivationUrl { get { return Environment.GetEnvironmentVariable("QQS_ACTIVATION_URL") ?? "https://elvinix.co.uk/qqs-activate.php"; } }
 
     private static string MachineSeed()
     {
@@ -278,14 +279,15 @@ internal static class LicenceGate
         request.Timeout = 30000;
         request.ReadWriteTimeout = 30000;
         request.ContentLength = payload.Length;
-        using (Stream stream = request.GetRequestStream())
-        {
-            stream.Write(payload, 0, payload.Length);
-        }
 
         string responseBody;
         try
         {
+            // The connection is made here, so a service that can't be reached is reported below.
+            using (Stream stream = request.GetRequestStream())
+            {
+                stream.Write(payload, 0, payload.Length);
+            }
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             using (StreamReader reader = new StreamReader(response.GetResponseStream()))
             {
