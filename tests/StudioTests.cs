@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Management.Automation;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -68,5 +69,75 @@ public class StudioTests
                 "PowerShell stand-in, not run: Set-Location -LiteralPath '" + appDir + "'; . '" + Path.Combine(appDir, "QuickQuestionsStudio.ps1") + "'"
             }, errors.Result.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
         }
+    }
+
+    [Fact]
+    public void MissingToolIsReportedAndNotStarted()
+    {
+        string tool = Path.Combine(Path.GetTempPath(), "no-such-tool", "Tool.ps1");
+        List<string> shown = MessageBoxes(delegate { Studio("QuickQuestionsStudioHostBridge", "LaunchScript").Invoke(null, new object[] { tool }); });
+        Assert.Equal(new[] { "Quick Questions Studio could not find the requested tool.\r\n\r\n" + tool }, shown);
+    }
+
+    [Fact]
+    public void ToolRunsFromItsOwnFolderWithTheBootstrapInstalled()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "quick questions tool's folder");
+        string tool = Path.Combine(folder, "Tool.ps1");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(tool, "");
+        StringWriter captured = new StringWriter();
+        TextWriter previous = Console.Error;
+        Console.SetError(captured);
+        string[] lines;
+        try
+        {
+            Studio("QuickQuestionsStudioHostBridge", "LaunchScript").Invoke(null, new object[] { tool });
+            DateTime deadline = DateTime.UtcNow.AddSeconds(30);
+            do
+            {
+                Thread.Sleep(100);
+                lines = captured.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            } while (lines.Length < 2 && DateTime.UtcNow < deadline);
+        }
+        finally
+        {
+            Console.SetError(previous);
+        }
+        string quoted = folder.Replace("'", "''");
+        Assert.Equal(new[] {
+            "PowerShell stand-in, not run: function global:Start-Process { …",
+            "PowerShell stand-in, not run: Set-Location -LiteralPath '" + quoted + "'; . '" + Path.Combine(quoted, "Tool.ps1") + "'"
+        }, lines);
+    }
+
+    [Fact]
+    public void ErrorsAreShownInOneMessageLessTheFiveLayoutWarnings()
+    {
+        string[] layout = {
+            "The property 'Location' cannot be found on this object. Verify that the property exists and can be set.",
+            "The property 'Size' cannot be found on this object.",
+            "The property 'Text' cannot be found on this object.",
+            "The property 'ForeColor' cannot be found on this object.",
+            "The property 'TextAlign' cannot be found on this object."
+        };
+        string[] others = { "The property 'Items' cannot be found on this object.", "Attempted to divide by zero." };
+        MethodInfo show = Studio("Program", "ShowSignificantErrors");
+
+        PowerShell onlyLayout = PowerShell.Create();
+        PowerShell mixed = PowerShell.Create();
+        foreach (string message in layout)
+        {
+            onlyLayout.Streams.Error.Add(new ErrorRecord(new Exception(message), "", ErrorCategory.NotSpecified, null));
+            mixed.Streams.Error.Add(new ErrorRecord(new Exception(message), "", ErrorCategory.NotSpecified, null));
+        }
+        foreach (string message in others)
+        {
+            mixed.Streams.Error.Add(new ErrorRecord(new Exception(message), "", ErrorCategory.NotSpecified, null));
+        }
+
+        Assert.Empty(MessageBoxes(delegate { show.Invoke(null, new object[] { onlyLayout }); }));
+        Assert.Equal(new[] { "Quick Questions Studio reported an error while running.\r\n\r\n" + string.Join("\r\n", others) },
+            MessageBoxes(delegate { show.Invoke(null, new object[] { mixed }); }));
     }
 }
