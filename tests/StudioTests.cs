@@ -75,12 +75,12 @@ public class StudioTests
     public void MissingToolIsReportedAndNotStarted()
     {
         string tool = Path.Combine(Path.GetTempPath(), "no-such-tool", "Tool.ps1");
-        List<string> shown = MessageBoxes(delegate { Studio("QuickQuestionsStudioHostBridge", "LaunchScript").Invoke(null, new object[] { tool }); });
+        List<string> shown = MessageBoxes(delegate { Studio("QuickQuestionsStudioHostBridge", "LaunchScript").Invoke(null, new object[] { tool, new string[0] }); });
         Assert.Equal(new[] { "Quick Questions Studio could not find the requested tool.\r\n\r\n" + tool }, shown);
     }
 
     [Fact]
-    public void ToolRunsFromItsOwnFolderWithTheBootstrapInstalled()
+    public void ToolRunsFromItsOwnFolderWithTheBootstrapInstalledAndItsArguments()
     {
         string folder = Path.Combine(Path.GetTempPath(), "quick questions tool's folder");
         string tool = Path.Combine(folder, "Tool.ps1");
@@ -92,7 +92,7 @@ public class StudioTests
         string[] lines;
         try
         {
-            Studio("QuickQuestionsStudioHostBridge", "LaunchScript").Invoke(null, new object[] { tool });
+            Studio("QuickQuestionsStudioHostBridge", "LaunchScript").Invoke(null, new object[] { tool, new[] { "-Name", "O'Brien", "two words" } });
             DateTime deadline = DateTime.UtcNow.AddSeconds(30);
             do
             {
@@ -107,7 +107,7 @@ public class StudioTests
         string quoted = folder.Replace("'", "''");
         Assert.Equal(new[] {
             "PowerShell stand-in, not run: function global:Start-Process { …",
-            "PowerShell stand-in, not run: Set-Location -LiteralPath '" + quoted + "'; . '" + Path.Combine(quoted, "Tool.ps1") + "'"
+            "PowerShell stand-in, not run: Set-Location -LiteralPath '" + quoted + "'; . '" + Path.Combine(quoted, "Tool.ps1") + "' -Name 'O''Brien' 'two words'"
         }, lines);
     }
 

@@ -16,8 +16,8 @@ internal static class Program
     public static string GetBootstrapScript()
     {
         // The override shadows the built-in cmdlet for this runspace only. A PowerShell launch
-        // with an existing -File target runs in-process through the bridge. Other PowerShell
-        // launches stay external but hidden. Anything else is passed through unchanged except for
+        // with an existing -File target runs in-process through the bridge, with the arguments
+        // that follow the target. Other PowerShell launches stay external but hidden. Anything else is passed through unchanged except for
         // -NoNewWindow, which is dropped.
         return @"
 function global:Start-Process {
@@ -59,7 +59,10 @@ function global:Start-Process {
             ) | Where-Object { -not [string]::IsNullOrWhiteSpace($_) } | Select-Object -First 1
 
             if ($target -and (Test-Path -LiteralPath $target)) {
-                [QuickQuestionsStudioHostBridge]::LaunchScript($target)
+                # The script's own arguments follow its path, quoted as the path may be.
+                $rest = $joined.Substring($m.Index + $m.Length)
+                $toolArgs = @([regex]::Matches($rest, '""([^""]*)""|''([^'']*)''|(\S+)') | ForEach-Object { $_.Groups[1].Value + $_.Groups[2].Value + $_.Groups[3].Value })
+                [QuickQuestionsStudioHostBridge]::LaunchScript($target, $toolArgs)
                 return
             }
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Management.Automation;
 using System.Management.Automation.Language;
 using System.Management.Automation.Runspaces;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -14,10 +15,10 @@ public static class QuickQuestionsStudioHostBridge
     }
 
     /// <summary>
-    /// Called from the Start-Process override. It returns at once, so the calling script does not
-    /// wait for the tool.
+    /// Called from the Start-Process override with the arguments that followed the script's path.
+    /// It returns at once, so the calling script does not wait for the tool.
     /// </summary>
-    public static void LaunchScript(string scriptPath)
+    public static void LaunchScript(string scriptPath, string[] arguments)
     {
         // A missing tool is reported on the caller's thread, and no thread is started.
         if (string.IsNullOrWhiteSpace(scriptPath) || !File.Exists(scriptPath))
@@ -63,6 +64,12 @@ public static class QuickQuestionsStudioHostBridge
                             // The location is set to the tool's own folder, not App, so a tool's
                             // relative paths resolve beside its script.
                             string script = "Set-Location -LiteralPath '" + EscapePs(dir) + "'; . '" + EscapePs(scriptPath) + "'";
+                            // As with powershell -File, an argument such as -Name names a parameter;
+                            // every other argument is passed as a literal string.
+                            foreach (string argument in arguments)
+                            {
+                                script += Regex.IsMatch(argument, @"^-[A-Za-z_][\w-]*$") ? " " + argument : " '" + EscapePs(argument) + "'";
+                            }
                             ps.AddScript(script, false);
                             ps.Invoke();
                             Program.ShowSignificantErrors(ps);
