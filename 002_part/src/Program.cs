@@ -17,8 +17,8 @@ internal static class Program
     {
         // The override shadows the built-in cmdlet for this runspace only. A PowerShell launch
         // with an existing -File target runs in-process through the bridge, with the arguments
-        // that follow the target. Other PowerShell launches stay external but hidden. Anything else is passed through unchanged except for
-        // -NoNewWindow, which is dropped.
+        // that follow the target. Other PowerShell launches stay external but hidden. Anything else
+        // is passed through unchanged except for -NoNewWindow, which is dropped.
         return @"
 function global:Start-Process {
     [CmdletBinding()]
