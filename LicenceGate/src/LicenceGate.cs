@@ -474,8 +474,7 @@ internal static class LicenceGate
             dialog.MinimizeBox = false;
 
             Label title = new Label();
-            string licenceTitle = licence == "LIFETIME" ? "Licensed — Lifetime" : licence == "OWNER" ? "Licensed — Owner" : "Licensed — Monthly Subscription";
-            title.Text = licenceTitle;
+            title.Text = licence == "LIFETIME" ? "Licensed — Lifetime" : licence == "OWNER" ? "Licensed — Owner" : "Licensed — Monthly Subscription";
             title.Font = new Font("Segoe UI", 19F, FontStyle.Bold);
             title.AutoSize = true;
             title.Location = new Point(28, 25);
@@ -541,8 +540,7 @@ internal static class LicenceGate
             dialog.MinimizeBox = false;
 
             Label title = new Label();
-            string heading = remaining == 1 ? "Free Trial — 1 day remaining" : "Free Trial — " + remaining + " days remaining";
-            title.Text = heading;
+            title.Text = remaining == 1 ? "Free Trial — 1 day remaining" : "Free Trial — " + remaining + " days remaining";
             title.Font = new Font("Segoe UI", 19F, FontStyle.Bold);
             title.AutoSize = true;
             title.Location = new Point(28, 24);
